@@ -947,7 +947,7 @@ namespace EBViewer
 						// With play-on-time off, -1 cast to ulong gives ulong.MaxValue, so
 						// decodeUntilTime has no time limit and decodes everything buffered.
 						ulong t = (ulong)(bPlayOnTime ? (long)targetTime : -1);
-						if (ev.decodeUntilTime(t))
+						if (ev.decodeUntilTime(t, EventBase.POL_BOTH))
 						{
 							Thread.Sleep(50);
 
