@@ -990,6 +990,10 @@ namespace EBViewer
 					// closeRawFile never runs while writeRawFile is in use on this thread.
 					if (bStopping)
 					{
+						if (bPlaying)
+						{
+							closeRaw();
+						}
 						bRunning = false;
 						bPlaying = false;
 						bStopping = false;
