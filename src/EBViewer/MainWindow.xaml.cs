@@ -681,12 +681,14 @@ namespace EBViewer
 		private void btn_stop_Click(object sender, RoutedEventArgs e)
 		{
 			btn_stop.IsEnabled = false;
+			// Read before bStopping is raised: thread_data clears bRunning when it sees bStopping.
+			bool bCapturing = bRunning;
 			bStopping = true;
 
 			// Gives thread_data up to 100 ms to see bStopping before the camera is stopped and
 			// closed.
 			Thread.Sleep(100);
-			if (bRunning)
+			if (bCapturing)
 			{
 				if (!evc.Stop())
 				{
