@@ -51,28 +51,15 @@ public class EVCTests
 
         // As スタート and thread_data join it.
         Assert.True(evc.Start());
-        var ev = new EventBase(EventBase.FMT_EVT30);
-        var blocks = new List<int>();
+        var blocks = new List<byte[]>();
         while (evc.ReadData(out byte[] data) && data.Length != 0)
         {
-            blocks.Add(data.Length);
-            ev.addRawData(data);
-            while (ev.isDataAvail())
-            {
-                ev.decodeUntilTime(ulong.MaxValue, EventBase.POL_BOTH);
-            }
+            blocks.Add(data);
         }
-        Assert.Equal(new[] { EVC.MINIMUM_BUFFER_SIZE, 2 + 4 * count - EVC.MINIMUM_BUFFER_SIZE }, blocks);
+        Assert.Equal(new[] { EVC.MINIMUM_BUFFER_SIZE, 2 + 4 * count - EVC.MINIMUM_BUFFER_SIZE }, blocks.Select(b => b.Length));
 
-        Assert.Equal(count, ev.eventList.Count);
-        for (int i = 0; i < count; i++)
-        {
-            EventBase.Event e = ev.eventList[i];
-            Assert.Equal((i % 640, i / 640, i & 1, 0x1000UL), (e.x, e.y, e.p, e.t));
-        }
-        byte[,] frame = new byte[EventBase.IMG_HEIGHT, EventBase.IMG_WIDTH];
-        ev.moveImage(frame);
-        Assert.Equal(count, ev.purgeEvent());
+        var (events, frame) = EventBaseTests.Play(new EventBase(EventBase.FMT_EVT30), EventBase.POL_BOTH, blocks.ToArray());
+        Assert.Equal(Enumerable.Range(0, count).Select(i => ((ushort)(i % 640), (ushort)(i / 640), (byte)(i & 1), 0x1000UL)), events);
         for (int i = 0; i < EventBase.IMG_HEIGHT * EventBase.IMG_WIDTH; i++)
         {
             Assert.Equal(i < count ? (byte)(i & 1) : EventBase.ATTR_NONE, frame[i / 640, i % 640]);

@@ -16,7 +16,7 @@ public class EventBaseTests
     /// As thread_data joins it: the blocks are handed on, decoded up to the limit, then the frame is
     /// moved into a copy and the events are purged. Returns the events and the frame.
     /// </summary>
-    static ((ushort x, ushort y, byte p, ulong t)[], byte[,]) Play(EventBase ev, int polarity, params byte[][] blocks)
+    internal static ((ushort x, ushort y, byte p, ulong t)[], byte[,]) Play(EventBase ev, int polarity, params byte[][] blocks)
     {
         foreach (byte[] block in blocks)
         {
