@@ -467,8 +467,9 @@ public class EventBase
         {
             return false;
         }
-        // Any partial word left from the previous block is dropped from the count here; blocks are
-        // expected to hold whole 8-byte words.
+        // Any partial word left from the previous block is dropped here; blocks are expected to hold
+        // whole 8-byte words.
+        prevData = 0;
         byteCnt = 0; // should be aligned by 8;
         for (int i = currIndex; i < rawData.Length; i++)
         {

@@ -96,7 +96,16 @@ namespace EBViewer
 				fname = dTime.ToString("MMdd-HHmm") + String.Format("_{0}.raw", i++);
 			}
 			tb_saveFileName.Text = fname;
-			wRawFs = new FileStream(folder + fname, FileMode.Create);
+			try
+			{
+				wRawFs = new FileStream(folder + fname, FileMode.Create);
+			}
+			catch (Exception)
+			{
+				addLog("-E- RAWファイルを作成できません");
+				bSaveToRaw = false;
+				return;
+			}
 
 			// Text header lines start with "%" and finish with "% end"; getStringFS and readHeader
 			// rely on this layout when the file is played back.
@@ -130,6 +139,7 @@ namespace EBViewer
 			{
 				// 書き込み中止
 				wRawFs.Close();
+				addLog("-E- RAWファイルに書き込めません");
 			}
 		}
 
@@ -392,9 +402,9 @@ namespace EBViewer
 					{
 						if (bDataReady)
 						{
-							// Both flags are cleared before the dispatch, so the data thread may
-							// start refilling copiedImage while the UI delegate is still reading
-							// it.
+							// The UI delegate draws from its own copy, since the data thread may
+							// refill copiedImage as soon as both flags are cleared.
+							byte[,] viewImage = (byte[,])copiedImage.Clone();
 							bDataRequest = false;
 							bDataReady = false;
 
@@ -412,7 +422,7 @@ namespace EBViewer
 										{
 											for (int x = 0; x < IMG_VIEW_WIDTH; x++)
 											{
-												byte val = copiedImage[y, x];
+												byte val = viewImage[y, x];
 												// Pixel values 1 and 0 get the two event colours;
 												// any other value is drawn white.
 												if (val == 1)
@@ -663,6 +673,7 @@ namespace EBViewer
 
 			// decoder reset
 			ev.resetDecoder(2);
+			targetTime = 0;
 
 			if (!readHeader())
 			{
@@ -670,7 +681,6 @@ namespace EBViewer
 			}
 
 			dt_curr = DateTime.Now;
-			targetTime = 0;
 			bSkipped = false;
 			btn_start.IsEnabled = false;
 			btn_open.IsEnabled = false;
@@ -683,11 +693,15 @@ namespace EBViewer
 			btn_stop.IsEnabled = false;
 			// Read before bStopping is raised: thread_data clears bRunning when it sees bStopping.
 			bool bCapturing = bRunning;
-			bStopping = true;
+			bStopping = bCapturing || bPlaying;
 
-			// Gives thread_data up to 100 ms to see bStopping before the camera is stopped and
-			// closed.
+			// Waits until thread_data has seen bStopping and cleared bRunning, so the camera is not
+			// stopped and closed while ReadData is in use.
 			Thread.Sleep(100);
+			while (bCapturing && bRunning)
+			{
+				Thread.Sleep(1);
+			}
 			if (bCapturing)
 			{
 				if (!evc.Stop())
@@ -813,13 +827,13 @@ namespace EBViewer
 			int sec=0,msec=0;
 			// Splits microseconds into s, ms and us; 1234567 gives "1s 234ms 567us", and later
 			// parts are zero-padded to three digits once a higher part is present.
-			if (t>1000_000)
+			if (t>=1000_000)
 			{
 				sec = (int)(t / 1000_000);
 				retStr = sec.ToString()+"s ";
 				t -= (ulong)sec * 1000_000;
 			}
-			if (t > 1000)
+			if (t >= 1000)
 			{
 				msec = (int)(t / (ulong)1000);
 				if (sec > 0)
@@ -909,6 +923,9 @@ namespace EBViewer
 							if (!evc.ReadData(out data))
 							{
 								close_camera();
+								// キャプチャを終了し、thread_connectに再接続させる
+								bOpened = false;
+								bStopping = true;
 								Dispatcher.BeginInvoke(
 									DispatcherPriority.Background,
 										new Action(
@@ -1020,6 +1037,14 @@ namespace EBViewer
 					// カメラ未接続時はスレッド停止
 					Thread.Sleep(100);
 				}
+			}
+
+			// ウィンドウを閉じた時、キャプチャ中ならカメラを停止しRAWファイルを閉じる
+			if (bRunning)
+			{
+				evc.Stop();
+				evc.UsbClose();
+				closeRawFile();
 			}
 		}
 		#endregion
