@@ -1043,7 +1043,7 @@ namespace EBViewer
 			if (bRunning)
 			{
 				evc.Stop();
-				evc.UsbClose();
+				close_camera();
 				closeRawFile();
 			}
 		}
