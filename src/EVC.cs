@@ -139,8 +139,8 @@ internal class EVC  //EVC Class for C#
             IntPtr mS;
             IntPtr pS;
             // 127 UTF-16 characters each, matching the 127-char window IntPtr_to_String reads.
-            mS = Marshal.AllocCoTaskMem(127 * 2);
-            pS = Marshal.AllocCoTaskMem(127 * 2);
+            mS = Marshal.AllocCoTaskMem(MAX_MAKER_STR_LEN * 2);
+            pS = Marshal.AllocCoTaskMem(MAX_PRODUCT_STR_LEN * 2);
             result = EVC_GetDeviceInfo(dWinUSBHandle, mS, pS);
             if (result)
             {

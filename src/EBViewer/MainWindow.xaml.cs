@@ -279,15 +279,15 @@ namespace EBViewer
 				// evt 3.0 認識
 				if (headerString.Contains("evt 3.0"))
 				{
-					ev.resetDecoder(2);
+					ev.resetDecoder(EventBase.FMT_EVT30);
 				}
 				else if (headerString.Contains("evt 2.1"))
 				{
-					ev.resetDecoder(1);
+					ev.resetDecoder(EventBase.FMT_EVT21);
 				}
 				else if (headerString.Contains("evt 2.0"))
 				{
-					ev.resetDecoder(0);
+					ev.resetDecoder(EventBase.FMT_EVT20);
 				}
 				else if (headerString.Contains("serial_number"))
 				{
@@ -423,13 +423,13 @@ namespace EBViewer
 											for (int x = 0; x < IMG_VIEW_WIDTH; x++)
 											{
 												byte val = viewImage[y, x];
-												// Pixel values 1 and 0 get the two event colours;
+												// Positive and negative pixels get the two event colours;
 												// any other value is drawn white.
-												if (val == 1)
+												if (val == EventBase.ATTR_POSITIVE)
 												{
 													bmp_view.SetPixel(x, y, color_light_gray);
 												}
-												else if (val == 0)
+												else if (val == EventBase.ATTR_NEGATIVE)
 												{
 													bmp_view.SetPixel(x, y, color_medium_blue);
 												}
@@ -545,7 +545,7 @@ namespace EBViewer
 
 		// EVM
 		private EVC evc = new EVC();
-		private EventBase ev = new EventBase(2);
+		private EventBase ev = new EventBase(EventBase.FMT_EVT30);
 		private DateTime dt_curr = DateTime.Now;
 
 		// カメラ情報
@@ -637,7 +637,7 @@ namespace EBViewer
 			}
 
 			// decoder reset
-			ev.resetDecoder(2);
+			ev.resetDecoder(EventBase.FMT_EVT30);
 
 			createRawFile();
 
@@ -672,7 +672,7 @@ namespace EBViewer
 			}
 
 			// decoder reset
-			ev.resetDecoder(2);
+			ev.resetDecoder(EventBase.FMT_EVT30);
 			targetTime = 0;
 
 			if (!readHeader())
@@ -776,9 +776,9 @@ namespace EBViewer
 			addLog("-I- Get_Speed()");
 			switch (speed)
 			{
-				case 1: addLog("Device connected in Low-Speed"); break;
-				case 2: addLog("Device connected in Full-Speed"); break;
-				case 3: addLog("Device connected in High-Speed"); break;
+				case EVC.LOW_SPEED: addLog("Device connected in Low-Speed"); break;
+				case EVC.FULL_SPEED: addLog("Device connected in Full-Speed"); break;
+				case EVC.HIGH_SPEED: addLog("Device connected in High-Speed"); break;
 			}
 
 			if (!evc.GetSerialNumber(out serialNumberStr))
@@ -963,9 +963,9 @@ namespace EBViewer
 					// decode till targetTime
 					if (ev.isDataAvail())
 					{
-						// With play-on-time off, -1 cast to ulong gives ulong.MaxValue, so
-						// decodeUntilTime has no time limit and decodes everything buffered.
-						ulong t = (ulong)(bPlayOnTime ? (long)targetTime : -1);
+						// With play-on-time off, decodeUntilTime has no time limit and decodes
+						// everything buffered.
+						ulong t = bPlayOnTime ? targetTime : ulong.MaxValue;
 						if (ev.decodeUntilTime(t, EventBase.POL_BOTH))
 						{
 							Thread.Sleep(50);
