@@ -127,8 +127,7 @@ internal class EVC  //EVC Class for C#
                 break;
             }
         }
-        string tmp = new string(array);
-        return tmp.Substring(0, pos);
+        return new string(array).Substring(0, pos);
     }
 
     public bool GetDeviceInfo(out string makerStr, out string productStr)
@@ -173,7 +172,7 @@ internal class EVC  //EVC Class for C#
             {
                 byte[] ar = new byte[1];
                 Marshal.Copy(p, ar, 0, ar.Length);
-                speed = (int)ar[0];
+                speed = ar[0];
             }
             else
             {

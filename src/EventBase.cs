@@ -279,11 +279,11 @@ public class EventBase
         {
             if (bSelected && e.x >= min_x && e.x <= max_x && e.y >= min_y && e.y <= max_y)
             {
-                image[e.y, e.x] = (byte)((e.p | EventBase.ATTR_SELECTED));
+                image[e.y, e.x] = (byte)(e.p | EventBase.ATTR_SELECTED);
             }
             else
             {
-                image[e.y, e.x] = (byte)e.p;
+                image[e.y, e.x] = e.p;
             }
         }
     }
@@ -337,7 +337,7 @@ public class EventBase
                 updateTime_34(e.t);
                 e.x = (ushort)((d & EVT20_X_MASK) >> EVT20_X_SFT);
                 e.y = (ushort)((d & EVT20_Y_MASK) >> EVT20_Y_SFT);
-                e.p = (byte)EventBase.ATTR_NEGATIVE;
+                e.p = EventBase.ATTR_NEGATIVE;
                 addEvent(e, polarity);
                 updateImage(e, polarity);
                 break;
@@ -346,7 +346,7 @@ public class EventBase
                 updateTime_34(e.t);
                 e.x = (ushort)((d & EVT20_X_MASK) >> EVT20_X_SFT);
                 e.y = (ushort)((d & EVT20_Y_MASK) >> EVT20_Y_SFT);
-                e.p = (byte)EventBase.ATTR_POSITIVE;
+                e.p = EventBase.ATTR_POSITIVE;
                 addEvent(e, polarity);
                 updateImage(e, polarity);
                 break;
@@ -412,7 +412,7 @@ public class EventBase
                 updateTime_34(e.t);
                 e.x = (ushort)((d & EVT21_X_MASK) >> EVT21_X_SFT);
                 e.y = (ushort)((d & EVT21_Y_MASK) >> EVT21_Y_SFT);
-                e.p = (byte)EventBase.ATTR_NEGATIVE;
+                e.p = EventBase.ATTR_NEGATIVE;
                 e_based.copy(e);
                 // Each set bit i of the 32-bit mask is an event at x+i, with the same y, time and
                 // polarity.
@@ -445,7 +445,7 @@ public class EventBase
                 }
                 break;
             case EVT21_TIME_HIGH:
-                e.t = (UInt64)((d & EVT21_HTIM_MASK) >> 32)  << 6;  //shift 32bit + 6bit
+                e.t = ((d & EVT21_HTIM_MASK) >> 32) << 6;  //shift 32bit + 6bit
                 updateTime_34(e.t);
                 break;
             case EXT21_TRIGGER:
@@ -554,8 +554,7 @@ public class EventBase
                 prevCmd = currCmd;
                 break;
             case EVT_TIME_HIGH:  // shift by 12bits
-                UInt32 m = (UInt32)(d & 0xfff);
-                e.t = m << 12;
+                e.t = (UInt64)(d & 0xfff) << 12;
                 updateTime_24((UInt32)e.t);
                 if (currTime >= timeLimit)
                 {

@@ -39,8 +39,7 @@ class IniFile
     public string getValueString(string section, string key)
     {
         StringBuilder s = new StringBuilder(1024);
-        uint ret;
-        ret = GetPrivateProfileString(section, key, "", s, Convert.ToUInt32(s.Capacity), ini_file_path);
+        GetPrivateProfileString(section, key, "", s, Convert.ToUInt32(s.Capacity), ini_file_path);
         return s.ToString();
     }
     /// <summary>
@@ -48,9 +47,7 @@ class IniFile
     /// </summary>
     public int getValueInt(string section, string key)
     {
-        uint ret;
-        ret = GetPrivateProfileInt(section, key, 0, ini_file_path);
-        return (int)ret;
+        return (int)GetPrivateProfileInt(section, key, 0, ini_file_path);
     }
     public void setValueInt(string section, string key, int val)
     {
