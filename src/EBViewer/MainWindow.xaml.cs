@@ -1052,13 +1052,11 @@ namespace EBViewer
 		private void Window_Loaded(System.Object sender, System.Windows.RoutedEventArgs e)
 		{
 			// ウィンドウのハンドルを取得
-			nint hWnd = new WindowInteropHelper(this).Handle;
-			// MF_BYCOMMAND is 0 here, so GetSystemMenu gets bRevert = false and returns the window
-			// menu for editing instead of resetting it.
-			nint hMenu = GetSystemMenu(hWnd, MF_BYCOMMAND);
-			const uint MF_SEPARATOR = 0x00000800;
+			IntPtr hWnd = new WindowInteropHelper(this).Handle;
+			// bRevert = false returns the window menu for editing instead of resetting it.
+			IntPtr hMenu = GetSystemMenu(hWnd, false);
 			AppendMenu(hMenu, MF_SEPARATOR, 0, null);
-			AppendMenu(hMenu, MF_BYCOMMAND, MF_MYMENU, "EB Viewerについて");
+			AppendMenu(hMenu, MF_STRING, MF_MYMENU, "EB Viewerについて");
 		}
 
 		protected override void OnSourceInitialized(EventArgs e)
@@ -1084,14 +1082,14 @@ namespace EBViewer
 		private const uint MF_MYMENU = 100;
 
 		[DllImport("USER32.DLL")]
-		private static extern nint GetSystemMenu(nint hWnd, uint bRevert);
+		private static extern IntPtr GetSystemMenu(IntPtr hWnd, bool bRevert);
 		[DllImport("USER32.DLL")]
 		private static extern bool AppendMenu
-			(nint hMenu, uint uFlags, uint uIDNewItem, string lpNewItem);
+			(IntPtr hMenu, uint uFlags, uint uIDNewItem, string lpNewItem);
 
 		private HwndSource hwndSource;
 
-		nint hwndSourceHook(nint hwnd, int msg, IntPtr wParam, nint lParam, ref bool handled)
+		IntPtr hwndSourceHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 		{
 			// MF_MYMENUがクリックされたら
 			if (msg == WM_SYSCOMMAND && wParam.ToInt32() == MF_MYMENU)
