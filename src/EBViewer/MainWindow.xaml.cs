@@ -415,7 +415,7 @@ namespace EBViewer
 									delegate
 									{
 										Color color_white = Color.FromArgb(0xff, 0xff, 0xff, 0xff);
-										Color color_light_gray = Color.FromArgb(0xff, 0x1E, 0x25, 0x34);
+										Color color_dark_blue = Color.FromArgb(0xff, 0x1E, 0x25, 0x34);
 										Color color_medium_blue = Color.FromArgb(0xff, 0x40, 0x7E, 0xC8);
 
 										for (int y = 0; y < IMG_VIEW_HEIGHT; y++)
@@ -427,7 +427,7 @@ namespace EBViewer
 												// any other value is drawn white.
 												if (val == EventBase.ATTR_POSITIVE)
 												{
-													bmp_view.SetPixel(x, y, color_light_gray);
+													bmp_view.SetPixel(x, y, color_dark_blue);
 												}
 												else if (val == EventBase.ATTR_NEGATIVE)
 												{
