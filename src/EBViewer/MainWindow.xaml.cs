@@ -673,7 +673,6 @@ namespace EBViewer
 
 			// decoder reset
 			ev.resetDecoder(EventBase.FMT_EVT30);
-			targetTime = 0;
 
 			if (!readHeader())
 			{
